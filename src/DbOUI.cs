@@ -113,12 +113,12 @@ namespace GeneratoreDbOUI {
 			
 			byte[] bufferDb;
 			Dictionary<string, string> d = new Dictionary<string, string>();
-			using (var us = new MemoryStream(Convert.FromBase64String(b64))) {
-				using (var cs = new MemoryStream()) {
-					using (var ds = new DeflateStream(us, CompressionMode.Decompress)) {
-						ds.CopyTo(cs);
-						cs.Seek(0, SeekOrigin.Begin);
-						bufferDb = cs.ToArray();
+			using (var cs = new MemoryStream(Convert.FromBase64String(b64))) {
+				using (var us = new MemoryStream()) {
+					using (var ds = new DeflateStream(cs, CompressionMode.Decompress)) {
+						ds.CopyTo(us);
+						us.Seek(0, SeekOrigin.Begin);
+						bufferDb = us.ToArray();
 					}
 				}
 			}
